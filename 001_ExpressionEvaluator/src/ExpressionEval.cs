@@ -142,7 +142,7 @@ namespace ExpressionEvaluator
         /// Adds the extension definition to make the extension method availiable in expression.
         /// </summary>
         /// <param name="namespaceName">Name of the namespace in which the static class with extension methods reside.</param>
-        /// <param name="extensionType">Name of the static class that define the extension methods.</param>
+        /// <param name="extensionType">Name of the type that the extension methods extend (the type of their first parameter), such as "IEnumerable`1".</param>
         /// <returns>The Expreession Evaulator.</returns>
         public ExpressionEval AddExtension(string namespaceName, string extensionType)
         {

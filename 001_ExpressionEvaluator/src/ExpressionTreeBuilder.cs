@@ -203,6 +203,10 @@ namespace ExpressionEvaluator
                 case ParserState.Executable:
                 case ParserState.BracketEnd:
                 case ParserState.IndexerEnd:
+                    // After "]" or ")" the new index goes beside the node just closed, on the
+                    // expression that it indexes; a NewInstanceNode keeps its own indexes.
+                    if (parserState != ParserState.Executable && !(tree.Current is NewInstanceNode))
+                        tree.GoToParent();
                     var inode = new IndexerNode();
                     inode.StartBracket = currentCodeBlock;
                     tree.AddNewAndSetToCurrent(inode);
@@ -225,6 +229,7 @@ namespace ExpressionEvaluator
                 case ParserState.Text:
                 case ParserState.Executable:
                 case ParserState.BracketEnd:
+                case ParserState.IndexerEnd:
                     tree.FindNearestClosingBracketAndSetCurrent();
                     break;
                 default:

@@ -120,7 +120,8 @@ namespace ExpressionEvaluator.BuilderTreeNode
 
         /// <summary>
         /// Walks up from Current's parent, never Current itself, to the nearest node that a closing
-        /// round bracket ends; on failure Current is left unchanged.
+        /// round bracket or a comma ends (a comma also ends an index, as in a[1,2]); on failure
+        /// Current is left unchanged.
         /// </summary>
         public bool FindNearestClosingBracketAndSetCurrent()
         {
@@ -131,7 +132,8 @@ namespace ExpressionEvaluator.BuilderTreeNode
                 currentNode = currentNode.Parent;
                 if (currentNode is BracketNode
                     || currentNode is FunctionOrPropertyNode
-                    || currentNode is NewInstanceNode || currentNode is NotNode)
+                    || currentNode is NewInstanceNode || currentNode is NotNode
+                    || currentNode is IndexerNode)
                 {
                     Current = currentNode;
                     return true;

@@ -1,5 +1,4 @@
 using System;
-using ExpressionEvaluator.Statements;
 
 namespace ExpressionEvaluator.Expceptions
 {

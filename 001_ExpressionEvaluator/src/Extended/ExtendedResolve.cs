@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Linq.Expressions;
 using ExpressionEvaluator.Expceptions;
 using ExpressionEvaluator.BuilderTreeNode;
-using ExpressionEvaluator.ExtraContainers;
 
 namespace ExpressionEvaluator.Extended
 {
@@ -206,7 +205,7 @@ namespace ExpressionEvaluator.Extended
           }
 				}
 
-        resultExpression = Expression.Call(_ParentExpression, method, middleExpressions.ToArray());
+        resultExpression = Expression.Call(null, method, middleExpressions.ToArray());
 			}
       else
         resultExpression = Expression.Call(_ParentExpression, _RelatedMethod, middleExpressions.ToArray());
