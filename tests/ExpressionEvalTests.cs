@@ -4,6 +4,10 @@ using System.Linq;
 using ExpressionEvaluator;
 using Xunit;
 
+// ExtensionMethodResolver shares its cache across threads without locking, as its comment
+// says, so the test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ExpressionEvaluator.Tests
 {
     public class ExpressionEvalTests
@@ -74,6 +78,19 @@ namespace ExpressionEvaluator.Tests
             Assert.Equal(7, Run("Math.Max(3, 7)"));
             Assert.Equal(3, Run("System.Math.Min(3, 7)"));
             Assert.Equal("2011-07-09", Run("new DateTime(2011, 7, 9).ToString(\"yyyy-MM-dd\")"));
+        }
+
+        [Fact]
+        public void ANameThatEndsAChainAfterACallIsReadFromThatCall()
+        {
+            Func<string, string, object> onS = (code, s) => new ExpressionEval(code).AddParam<string>("s").EvalLambda().Compile().DynamicInvoke(s);
+            Assert.Equal(4, onS("s.ToString().Length", "abcd"));
+            Assert.Equal(3, onS("s.Trim().Length + 1", " ab "));
+            Assert.Equal(5, onS("Math.Max(s.Trim().Length, 2)", " hello "));
+            Assert.Equal(2011, Run("new DateTime(2011, 7, 9).Year"));
+
+            var first = new ExpressionEval("l.Select(x => new { A = x * 2 }).First().A").AddParam<List<int>>("l").AddExtension("System.Linq", "IEnumerable`1");
+            Assert.Equal(8, first.EvalLambda().Compile().DynamicInvoke(new List<int> { 4, 5 }));
         }
 
         [Fact]

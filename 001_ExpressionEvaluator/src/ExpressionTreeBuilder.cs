@@ -165,6 +165,7 @@ namespace ExpressionEvaluator
 			        }
                 }
             }
+            EndNameAsProperty(tree, ps);
             return tree.GenerateExpression();
 
         }
@@ -181,6 +182,7 @@ namespace ExpressionEvaluator
                 case ParserState.Executable:
                 case ParserState.BracketEnd:
                 case ParserState.IndexerEnd:
+                    EndNameAsProperty(tree, parserState);
                     if (tree.FindNearestClosingIndexBracketAndSetCurrent())
                         ((IndexerNode)tree.Current).EndBracket = currentCodeBlock;
                     else throw new SyntaxException("Syntax error!", parserState, currentCodeBlock);
@@ -230,6 +232,7 @@ namespace ExpressionEvaluator
                 case ParserState.Executable:
                 case ParserState.BracketEnd:
                 case ParserState.IndexerEnd:
+                    EndNameAsProperty(tree, parserState);
                     tree.FindNearestClosingBracketAndSetCurrent();
                     break;
                 default:
@@ -254,32 +257,35 @@ namespace ExpressionEvaluator
                     ((ExpressionNode)tree.Current).Idents.Add(currentCodeBlock);
                     break;
                 case ParserState.Executable:
-                    // When a name follows earlier child nodes, that name becomes a property node,
-                    // so "x.y" reads y from x.
-                    if (tree.Current.Nodes.Count > 0)
-                    {
-                        //move executable characer to function node and add it to tree
-                        var fn = new FunctionOrPropertyNode();
-                        ((ExpressionNode) tree.Current).MoveLastIdentToFunction(fn);
-                        fn.IsProperty = true;
-                        tree.Current.Idents.Add(currentCodeBlock);
-                        tree.AddNewAndSetToCurrent(fn);
-
-                        // Return to the expression right away so the next name is added to the
-                        // chain, not put inside the property node.
-                        tree.GoToParent();
-                    }
-                    else
-                    {
-                        ((ExpressionNode)tree.Current).Idents.Add(currentCodeBlock);
-                    }
-
+                    EndNameAsProperty(tree, parserState);
+                    ((ExpressionNode)tree.Current).Idents.Add(currentCodeBlock);
                     break;
                 case ParserState.IndexerStart:
                 default:
                     throw new SyntaxException("Syntax error!", parserState, currentCodeBlock);
             }
             return ParserState.Delimiter;
+        }
+
+        /// <summary>
+        /// Called where a name ends, at ".", an operator, ")", ",", "]" or the end of the text.
+        /// </summary>
+        private static void EndNameAsProperty(BuilderTree tree, ParserState parserState)
+        {
+            // When a name follows earlier child nodes, that name becomes a property node,
+            // so "x.y" reads y from x.
+            if (parserState == ParserState.Executable && tree.Current.Nodes.Count > 0)
+            {
+                //move executable characer to function node and add it to tree
+                var fn = new FunctionOrPropertyNode();
+                ((ExpressionNode) tree.Current).MoveLastIdentToFunction(fn);
+                fn.IsProperty = true;
+                tree.AddNewAndSetToCurrent(fn);
+
+                // Return to the expression right away so the next name is added to the
+                // chain, not put inside the property node.
+                tree.GoToParent();
+            }
         }
 
         /// <summary>
@@ -294,6 +300,7 @@ namespace ExpressionEvaluator
                 case ParserState.Executable:
                 case ParserState.BracketEnd:
                 case ParserState.IndexerEnd:
+                    EndNameAsProperty(tree, parserState);
                     if (tree.FindNearestClosingBracketAndSetCurrent())
                     {
                         if (tree.Current is BracketNode)
@@ -428,6 +435,7 @@ namespace ExpressionEvaluator
                 case ParserState.Executable:
                 case ParserState.BracketEnd:
 		        case ParserState.IndexerEnd:
+                    EndNameAsProperty(tree, parserState);
                     // The new operator applies to the enclosing expression, not to the operand
                     // just read.
                     tree.GoToParentExpression();
