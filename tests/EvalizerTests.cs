@@ -57,7 +57,17 @@ namespace ExpressionEvaluator.Tests
         {
             var evalizer = new Evalizer();
             Assert.Equal("System.Convert.ToInt32(x)", evalizer.Evalize<Func<long, int>>(x => (int)x));
+            Assert.StartsWith("(n == Convert(5", evalizer.Evalize<Func<int?, bool>>(n => n == 5));
             Assert.Throws<EvalizerException>(() => evalizer.Evalize<Func<object, EvalizerTests>>(x => (EvalizerTests)x));
+        }
+
+        [Fact]
+        public void StaticMethodNamesInsideLongerNamesKeepTheirText()
+        {
+            Expression<Func<string, string, bool>> equals = (a, b) => String.Equals(a, b) == Object.ReferenceEquals(a, b);
+            string code = new Evalizer().Evalize(equals);
+            Assert.Equal("(System.String.Equals(a, b) == System.Object.ReferenceEquals(a, b))", code);
+            Assert.True(((Func<string, string, bool>)ParseBack(code, equals.Parameters[0], equals.Parameters[1]))("a", "a"));
         }
 
         [Fact]

@@ -4,10 +4,6 @@ using System.Linq;
 using ExpressionEvaluator;
 using Xunit;
 
-// ExtensionMethodResolver shares its cache across threads without locking, as its comment
-// says, so the test classes run one after another.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace ExpressionEvaluator.Tests
 {
     public class ExpressionEvalTests

@@ -1,12 +1,24 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Threading;
 using ExpressionEvaluator;
 using Xunit;
 
 namespace ExpressionEvaluator.Tests
 {
+    public static class TestExtensions
+    {
+        public static int Twice(this IEnumerable<int> items, Func<int, int> select)
+        {
+            return items.Sum(select) * 2;
+        }
+    }
+
     public class LambdaArgumentTests
     {
         public class TestClass
@@ -55,6 +67,45 @@ namespace ExpressionEvaluator.Tests
         {
             var byClassName = new ExpressionEval("l.Where(x => x > 2).Count()").AddParam<List<int>>("l").AddExtension("System.Linq", "Enumerable");
             Assert.Throws<Expceptions.EvalException>(() => byClassName.EvalLambda());
+
+            var twoNamespaces = Linq("l.Where(x => x > 2).Twice(x => x)").AddExtension("ExpressionEvaluator.Tests", "IEnumerable`1");
+            Assert.Equal(14, twoNamespaces.Eval<Func<List<int>, int>>().Compile()(List));
+        }
+
+        [Fact]
+        public void ThreadsThatLoadTheSameExtensionsAtOnceAllFindThem()
+        {
+            var start = new Barrier(8);
+            var counts = new int[8];
+            var threads = Enumerable.Range(0, 8).Select(i => new Thread(() =>
+            {
+                var eval = new ExpressionEval("q.Where(x => x > 2).Count()").AddParam<IQueryable<int>>("q").AddExtension("System.Linq", "IQueryable`1");
+                start.SignalAndWait();
+                try { counts[i] = eval.Eval<Func<IQueryable<int>, int>>().Compile()(List.AsQueryable()); }
+                catch (Exception) { }
+            })).ToList();
+            threads.ForEach(thread => thread.Start());
+            threads.ForEach(thread => thread.Join());
+            Assert.All(counts, count => Assert.Equal(2, count));
+        }
+
+        [Fact]
+        public void ExtensionsAreFoundBesideAnAssemblyWithAMissingDependency()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var missing = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("MissingBase"), AssemblyBuilderAccess.Save, folder);
+            var baseType = missing.DefineDynamicModule("MissingBase", "MissingBase.dll").DefineType("MissingBase.Base", TypeAttributes.Public).CreateType();
+            missing.Save("MissingBase.dll");
+            var dependent = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Dependent"), AssemblyBuilderAccess.Save, folder);
+            dependent.DefineDynamicModule("Dependent", "Dependent.dll").DefineType("Dependent.Derived", TypeAttributes.Public, baseType).CreateType();
+            dependent.Save("Dependent.dll");
+            File.Delete(Path.Combine(folder, "MissingBase.dll"));
+            Assembly.Load(File.ReadAllBytes(Path.Combine(folder, "Dependent.dll")));
+            Directory.Delete(folder, true);
+
+            var ordered = Linq("l.OrderBy(x => x % 2).ThenByDescending(x => x)").AddExtension("System.Linq", "IOrderedEnumerable`1");
+            Assert.Equal(new[] { 4, 2, 3, 1 }, ordered.Eval<Func<List<int>, IEnumerable<int>>>().Compile()(List));
         }
 
         [Fact]

@@ -71,7 +71,7 @@ namespace ExpressionEvaluator
         public override bool Equals(object obj)
         {
             if (obj is CodeBlock)
-                return this.GetHashCode() == obj.GetHashCode();
+                return this.Text == ((CodeBlock)obj).Text && this.CodeType == ((CodeBlock)obj).CodeType;
             else return base.Equals(obj);                
         }
 

@@ -123,11 +123,18 @@ namespace ExpressionEvaluator
             _SubstituteRegex = new Dictionary<string, string>();
             var currentCulture = Thread.CurrentThread.CurrentCulture;
             // Constants are printed with invariant culture, so 1.5 prints with a dot. The culture
-            // is not restored if Simplify throws.
+            // is restored even if Simplify throws.
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
             bool isSimple;
-            string execution = Simplify(expression, out isSimple).ToString();
-            Thread.CurrentThread.CurrentCulture = currentCulture;
+            string execution;
+            try
+            {
+                execution = Simplify(expression, out isSimple).ToString();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = currentCulture;
+            }
 
             foreach (KeyValuePair<string, string> pair in _SubstituteRegex)
             {
@@ -284,10 +291,12 @@ namespace ExpressionEvaluator
                     return BuildConstant(part);
                 }
 
-                if (convertPart.NodeType == ExpressionType.Convert)
+                if (convertPart.NodeType == ExpressionType.Convert && !convertPart.Type.IsAssignableFrom(operand.Type))
                 {
                     // A Convert node to Int32 becomes Convert.ToInt32(operand), so the text parses
-                    // again without cast syntax. It throws when Convert has no such overload.
+                    // again without cast syntax. It throws when Convert has no such overload. A
+                    // conversion that needs no cast, such as int to int? or string to object, stays
+                    // as it is.
                     var convertMethod = typeof(Convert).GetMethod("To" + convertPart.Type.Name, new Type[] { operand.Type });
 
                     if (convertMethod == null)
@@ -343,9 +352,9 @@ namespace ExpressionEvaluator
         /// <param name="method">The static method.</param>
         private void CreateReplacePatternForStaticMethod(MethodInfo method)
         {
-            // "Max(" becomes "System.Math.Max(" unless a dot comes before it; the first method
-            // seen with a given name decides its prefix.
-            string pattern = String.Format(@"([^\.]|^)({0})(\()", method.Name);
+            // "Max(" becomes "System.Math.Max(" unless a dot or a letter of a longer name comes
+            // before it; the first method seen with a given name decides its prefix.
+            string pattern = String.Format(@"([^\.\w]|^)({0})(\()", method.Name);
             if (!_SubstituteRegex.ContainsKey(pattern))
             {
                 _SubstituteRegex.Add(pattern, String.Format("$1{0}.{1}.{2}$3", method.DeclaringType.Namespace, method.DeclaringType.Name, method.Name));
@@ -403,10 +412,10 @@ namespace ExpressionEvaluator
             {
                 if (constant.Type.IsEnum)
                 {
-                    // An enum value is printed by name; a name with no dot or "(" around it gets
-                    // the enum type as a prefix, such as "Monday" becoming
+                    // An enum value is printed by name; a name with no dot, "(" or letter around it
+                    // gets the enum type as a prefix, such as "Monday" becoming
                     // "System.DayOfWeek.Monday".
-                    string pattern = String.Format(@"([^\.]|^)({0})([^\.\(\w]|$)", constant.ToString());
+                    string pattern = String.Format(@"([^\.\w]|^)({0})([^\.\(\w]|$)", constant.ToString());
                     if (!_SubstituteRegex.ContainsKey(pattern))
                     {
                         _SubstituteRegex.Add(pattern, String.Format("$1{0}.{1}.{2}$3", constant.Type.Namespace, constant.Type.Name, constant.ToString()));
@@ -425,8 +434,8 @@ namespace ExpressionEvaluator
         /// <returns>True if the expression is simple, false otherwise.</returns>
         private bool IsSimplifyType(Expression expression)
         {
-            // Delegate and lambda types are never treated as simple, so lambdas stay printed.
-            if (expression == null || expression.Type.IsSubclassOf(typeof(LambdaExpression)))
+            // Lambdas, quoted or not, are never treated as simple, so they stay printed.
+            if (expression == null || expression is LambdaExpression || expression.Type.IsSubclassOf(typeof(LambdaExpression)))
             {
                 return false;
             }

@@ -217,7 +217,7 @@ namespace ExpressionEvalPerformanceTest
             lambdaList.Add(System.Linq.Dynamic.DynamicExpression.ParseLambda(new ParameterExpression[] { Expression.Parameter(typeof(int), "x"), Expression.Parameter(typeof(int), "y") }, typeof(int), "x * y + 3 + 4"));
             lambdaList.Add(System.Linq.Dynamic.DynamicExpression.ParseLambda(new ParameterExpression[] { Expression.Parameter(typeof(int), "x"), Expression.Parameter(typeof(int), "y") }, typeof(int), "(Convert.ToInt32(\"2\") + (y * x)) / ((2 + 4) / 2 - 6 % x * Convert.ToInt32(\"31\"))"));
             lambdaList.Add(System.Linq.Dynamic.DynamicExpression.ParseLambda(new ParameterExpression[] { Expression.Parameter(typeof(int), "x") }, typeof(string), "x.ToString().ToString()"));
-            lambdaList.Add(GetLambdaFromEval<Func<Int32, Int32, Int32>>("x * y", Expression.Parameter(typeof(Int32), "x"), Expression.Parameter(typeof(Int32), "y")));
+            lambdaList.Add(System.Linq.Dynamic.DynamicExpression.ParseLambda(new ParameterExpression[] { Expression.Parameter(typeof(int), "x"), Expression.Parameter(typeof(int), "y") }, typeof(int), "x * y"));
             lambdaList.Add(System.Linq.Dynamic.DynamicExpression.ParseLambda(new ParameterExpression[] { Expression.Parameter(typeof(int), "x"),Expression.Parameter(typeof(int), "y") }, typeof(int), "x / y / 2 % 1 + y * x / 2 + 4 / 2 - 6 % x * 3"));
             lambdaList.Add(System.Linq.Dynamic.DynamicExpression.ParseLambda(new ParameterExpression[] { Expression.Parameter(typeof(string[]), "x"), Expression.Parameter(typeof(int), "y") }, typeof(int), "((Convert.ToInt32(x[0].ToString()) + Convert.ToInt32(x[1])) + y)"));
             // Each ParseLambda call gets fresh ParameterExpressions. The names in the text must

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Text;
 
 using ExpressionEvaluator.Extended;
+using ExpressionEvaluator.Expceptions;
 
 namespace ExpressionEvaluator.BuilderTreeNode
 {
@@ -85,7 +86,7 @@ namespace ExpressionEvaluator.BuilderTreeNode
                         return ExtendedResolve.CreateExpression(parent, tree, this.Idents[0], param);
                     }
 
-                    return Expression.Call(parent, method, arguments.ToArray());
+                    return Expression.Call(method.IsStatic ? null : parent, method, arguments.ToArray());
                 }
             }
         }
@@ -109,8 +110,11 @@ namespace ExpressionEvaluator.BuilderTreeNode
                     argumentTypes.Add(exp.Type);
                 }
                 // There is no extension fallback here; a static method name that does not match
-                // gives a null MethodInfo to Expression.Call.
-                return Expression.Call(parent.GetMethod(this.Idents[0].Text, argumentTypes.ToArray()), arguments.ToArray());
+                // the argument types exactly is an EvalException.
+                var method = parent.GetMethod(this.Idents[0].Text, argumentTypes.ToArray());
+                if (method == null)
+                    throw new EvalException(String.Format("Unable to locate static method '{0}' of type '{1}'.", this.Idents[0].Text, parent), this.Idents[0]);
+                return Expression.Call(method, arguments.ToArray());
             }
         }
 

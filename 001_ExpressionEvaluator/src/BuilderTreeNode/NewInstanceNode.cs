@@ -100,7 +100,7 @@ namespace ExpressionEvaluator.BuilderTreeNode
 			string newName;
 			
 			if (Idents[0].Text != string.Empty)
-				newName = Idents[0].Text.Substring(0, Idents[0].Text.Length - 2);
+				newName = Idents[0].Text.Split('`')[0];
 			else
 				newName = tree.GetNewAnonymousTypeName();
 

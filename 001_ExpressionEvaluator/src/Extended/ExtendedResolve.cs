@@ -208,7 +208,7 @@ namespace ExpressionEvaluator.Extended
         resultExpression = Expression.Call(null, method, middleExpressions.ToArray());
 			}
       else
-        resultExpression = Expression.Call(_ParentExpression, _RelatedMethod, middleExpressions.ToArray());
+        resultExpression = Expression.Call(_RelatedMethod.IsStatic ? null : _ParentExpression, _RelatedMethod, middleExpressions.ToArray());
 
       return resultExpression;
     }
@@ -243,7 +243,7 @@ namespace ExpressionEvaluator.Extended
               Int32 y = FindIndex(methodGenericParameters, lambdaParameters[x]);
 
               // A generic parameter is mapped by its index to the type stored in _ArgumentsTypes.
-              if (y > _ArgumentsTypes.Count)
+              if (y < 0 || y >= _ArgumentsTypes.Count)
                 throw new EvalException(String.Format("Ambiguous methods for lambda resolve with name '{0}' and {1} input parameters found.", _FunctionName, _PredictedParameters.Count), _FunctionName);
               
               paramType = _ArgumentsTypes[y];

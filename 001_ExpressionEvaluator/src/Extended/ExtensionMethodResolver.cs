@@ -10,9 +10,8 @@ namespace ExpressionEvaluator.Extended
     {
         private List<ExtensionInfo> _Extensions;
         /// <summary>
-        /// This cache is static and shared across all resolvers and threads without locking. It is
-        /// keyed only by the extended type's name, so the first namespace loaded for a name is the
-        /// only one kept.
+        /// This cache is static and shared across all resolvers and threads, which load it one at a
+        /// time. It is keyed by namespace and extended type name, so each namespace is loaded once.
         /// </summary>
         private static Dictionary<string, List<MethodInfo>> _ExtensionMethodsCache = new Dictionary<string, List<MethodInfo>>();
 
@@ -57,16 +56,17 @@ namespace ExpressionEvaluator.Extended
         /// </summary>
         /// <param name="extensions">Extensions used to get extension methods.</param>
         /// <returns>Extension methods.</returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static Dictionary<string, List<MethodInfo>> LoadExtensionMethods(List<ExtensionInfo> extensions)
         {
             var extensionsToLoad = new List<ExtensionInfo>();
             foreach (var item in extensions)
             {
-                if (!_ExtensionMethodsCache.ContainsKey(item.TypeName))
+                if (!_ExtensionMethodsCache.ContainsKey(item.NamespaceName + "." + item.TypeName))
                 {
                     // The key is added before the scan, so a type with no matching methods still
                     // gets an empty list and is never scanned again.
-                    _ExtensionMethodsCache.Add(item.TypeName, new List<MethodInfo>());
+                    _ExtensionMethodsCache.Add(item.NamespaceName + "." + item.TypeName, new List<MethodInfo>());
                     extensionsToLoad.Add(item);
                 }
             }
@@ -74,9 +74,13 @@ namespace ExpressionEvaluator.Extended
             if (extensionsToLoad.Count > 0)
             {
                 // Extension classes are static, which means sealed, non-generic and not nested.
-                // Only assemblies already loaded are scanned, and GetTypes can throw on an
-                // assembly that cannot be fully loaded.
-                var tmp = from type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(assembly => assembly.GetTypes())
+                // Only assemblies already loaded are scanned; of an assembly that cannot be fully
+                // loaded, the types that did load are scanned.
+                var tmp = from type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(assembly =>
+                          {
+                              try { return assembly.GetTypes(); }
+                              catch (ReflectionTypeLoadException e) { return e.Types.Where(loaded => loaded != null).ToArray(); }
+                          })
                           where type.IsSealed && !type.IsGenericType && !type.IsNested
                           from method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
                           where method.IsDefined(typeof(ExtensionAttribute), false)
@@ -92,7 +96,7 @@ namespace ExpressionEvaluator.Extended
 
                 // Only groups for keys added in this call are found, because the filter above
                 // passed only those keys.
-                foreach (var item in tmp.GroupBy(method => method.GetParameters()[0].ParameterType.Name))
+                foreach (var item in tmp.GroupBy(method => method.DeclaringType.Namespace + "." + method.GetParameters()[0].ParameterType.Name))
                 {
                     _ExtensionMethodsCache[item.Key].AddRange(item);
                 }
@@ -103,10 +107,11 @@ namespace ExpressionEvaluator.Extended
             {
                 if (!newExtensions.ContainsKey(item.TypeName))
                 {
-                    // The shared cached list is returned, not a copy; changing it changes it for
-                    // every resolver.
-                    newExtensions.Add(item.TypeName, _ExtensionMethodsCache[item.TypeName]);
+                    newExtensions.Add(item.TypeName, new List<MethodInfo>());
                 }
+                // Each resolver gets its own list, which joins the namespaces named for the type;
+                // a repeated namespace adds nothing.
+                newExtensions[item.TypeName] = newExtensions[item.TypeName].Union(_ExtensionMethodsCache[item.NamespaceName + "." + item.TypeName]).ToList();
             }
 
             return newExtensions;
