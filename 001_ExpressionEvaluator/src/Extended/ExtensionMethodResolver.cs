@@ -52,6 +52,14 @@ namespace ExpressionEvaluator.Extended
         }
 
         /// <summary>
+        /// The cache key of the extension methods in a namespace for an extended type name.
+        /// </summary>
+        private static string CacheKey(string namespaceName, string typeName)
+        {
+            return namespaceName + "." + typeName;
+        }
+
+        /// <summary>
         /// Loads the extension methods.
         /// </summary>
         /// <param name="extensions">Extensions used to get extension methods.</param>
@@ -62,11 +70,11 @@ namespace ExpressionEvaluator.Extended
             var extensionsToLoad = new List<ExtensionInfo>();
             foreach (var item in extensions)
             {
-                if (!_ExtensionMethodsCache.ContainsKey(item.NamespaceName + "." + item.TypeName))
+                if (!_ExtensionMethodsCache.ContainsKey(CacheKey(item.NamespaceName, item.TypeName)))
                 {
                     // The key is added before the scan, so a type with no matching methods still
                     // gets an empty list and is never scanned again.
-                    _ExtensionMethodsCache.Add(item.NamespaceName + "." + item.TypeName, new List<MethodInfo>());
+                    _ExtensionMethodsCache.Add(CacheKey(item.NamespaceName, item.TypeName), new List<MethodInfo>());
                     extensionsToLoad.Add(item);
                 }
             }
@@ -96,7 +104,7 @@ namespace ExpressionEvaluator.Extended
 
                 // Only groups for keys added in this call are found, because the filter above
                 // passed only those keys.
-                foreach (var item in tmp.GroupBy(method => method.DeclaringType.Namespace + "." + method.GetParameters()[0].ParameterType.Name))
+                foreach (var item in tmp.GroupBy(method => CacheKey(method.DeclaringType.Namespace, method.GetParameters()[0].ParameterType.Name)))
                 {
                     _ExtensionMethodsCache[item.Key].AddRange(item);
                 }
@@ -111,7 +119,7 @@ namespace ExpressionEvaluator.Extended
                 }
                 // Each resolver gets its own list, which joins the namespaces named for the type;
                 // a repeated namespace adds nothing.
-                newExtensions[item.TypeName] = newExtensions[item.TypeName].Union(_ExtensionMethodsCache[item.NamespaceName + "." + item.TypeName]).ToList();
+                newExtensions[item.TypeName] = newExtensions[item.TypeName].Union(_ExtensionMethodsCache[CacheKey(item.NamespaceName, item.TypeName)]).ToList();
             }
 
             return newExtensions;
