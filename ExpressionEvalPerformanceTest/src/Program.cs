@@ -44,7 +44,7 @@ namespace ExpressionEvalPerformanceTest
             // The C# compiler turns these lambdas into Expression factory calls, so this measures
             // building the trees at run time, not parsing. The lambda captures i as a closure
             // field, not as a constant.
-            lambdaList.Add(GetNormalLambda<Func<int>>((Expression<Func<int>>)(() => i)));
+            lambdaList.Add(GetNormalLambda<Func<int>>(() => i));
             lambdaList.Add(GetNormalLambda<Func<int>>(() => i));
             lambdaList.Add(GetNormalLambda<Func<int, string>>(x => x.ToString()));
             ParameterExpression paramX = Expression.Parameter(typeof(Int32), "x");
@@ -283,7 +283,7 @@ namespace ExpressionEvalPerformanceTest
             {
                 // Each entry gets a new XmlSerializer, so creating the serializer is part of the
                 // measured cost.
-                var exp = DeserializeLambda(lambda);
+                DeserializeLambda(lambda);
             }
 
 

@@ -223,8 +223,7 @@ namespace ExpressionEvaluator
                 foreach (Expression argument in methodPart.Arguments)
                 {
                     bool simplified;
-                    var exp = argument;
-                    arguments.Add(Simplify(exp, out simplified));
+                    arguments.Add(Simplify(argument, out simplified));
                 }
 
                 bool isExecuted;
@@ -260,8 +259,7 @@ namespace ExpressionEvaluator
                 foreach (Expression argument in classPart.Arguments)
                 {
                     bool simplified;
-                    var exp = argument;
-                    arguments.Add(Simplify(exp, out simplified));
+                    arguments.Add(Simplify(argument, out simplified));
                 }
 
                 // A struct's default constructor shows up with a null Constructor.

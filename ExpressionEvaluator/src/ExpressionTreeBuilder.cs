@@ -108,7 +108,7 @@ namespace ExpressionEvaluator
 
             ParserState ps = ParserState.None;
 
-            for (int i = 0, loopTo = codeBlocks.Count; i < loopTo; i++)
+            for (int i = 0; i < codeBlocks.Count; i++)
             {
                  var currentCodeBlock = codeBlocks[i];
                 switch (currentCodeBlock.CodeType)

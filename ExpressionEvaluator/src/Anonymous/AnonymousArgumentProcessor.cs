@@ -68,7 +68,7 @@ namespace ExpressionEvaluator.Anonymous
         internal Type[] GetGenericsParameters()
         {
             // This only gives the real generated types after AssignGenericParameters has run.
-            return _Arguments.Select(item => item.GeneratedType).ToArray()
-;        }
+            return _Arguments.Select(item => item.GeneratedType).ToArray();
+        }
     }
 }

@@ -53,9 +53,8 @@ namespace ExpressionEvaluator.Anonymous
             var assemblyBuilder = AppDomain.CurrentDomain
                 .DefineDynamicAssembly(new AssemblyName(assemblyCacheName), AssemblyBuilderAccess.Run);
             var module = assemblyBuilder.DefineDynamicModule(Name);
-            var outputType = CreateType(module);
 
-            return outputType;
+            return CreateType(module);
         }
 
         private Type CreateType(ModuleBuilder module)
@@ -120,8 +119,6 @@ namespace ExpressionEvaluator.Anonymous
             generator.Emit(OpCodes.Newobj, typeof(System.Text.StringBuilder).GetConstructor(Type.EmptyTypes));
             generator.Emit(OpCodes.Stloc_0);
             generator.Emit(OpCodes.Ldloc_0);
-            var label = generator.DefineLabel();
-            var label2 = generator.DefineLabel();
 
             var appendString = typeof(System.Text.StringBuilder).GetMethod("Append", new[] { typeof(string) });
             var appendObj = typeof(System.Text.StringBuilder).GetMethod("Append", new[] { typeof(object) });

@@ -35,10 +35,9 @@ namespace ExpressionEvaluator.BuilderTreeNode
                 {
                     List<ParameterForLambdaResolve> arguments = new List<ParameterForLambdaResolve>();
 
-                    foreach (BuilderTreeNodeBase nodeNode in this.Nodes)
+                    foreach (BuilderTreeNodeBase node in this.Nodes)
                     {
                         ParameterForLambdaResolve param;
-                        BuilderTreeNodeBase node = nodeNode;
                         if (node is ExpressionNode && (node as ExpressionNode).Operator is ExpressionOperatorLambda)
                         {
                             // Lambda nodes are passed unbuilt so the resolver can type them once
@@ -60,19 +59,16 @@ namespace ExpressionEvaluator.BuilderTreeNode
                 {
                     List<Expression> arguments = new List<Expression>();
                     List<Type> argumentTypes = new List<Type>();
-                    foreach (BuilderTreeNodeBase nodeNode in this.Nodes)
+                    foreach (BuilderTreeNodeBase node in this.Nodes)
                     {
-                        BuilderTreeNodeBase node = nodeNode;
-                        Expression exp = null;
-                        exp = node.GetExpression(tree);
+                        Expression exp = node.GetExpression(tree);
                         arguments.Add(exp);
                         argumentTypes.Add(exp.Type);
                     }
 
-                    MethodInfo method;
                     // Exact match on the argument types only; an implicit conversion or a method
                     // on an extension class will not match here.
-                    method = parent.Type.GetMethod(this.Idents[0].Text, argumentTypes.ToArray());
+                    MethodInfo method = parent.Type.GetMethod(this.Idents[0].Text, argumentTypes.ToArray());
                     if (method == null)
                     {
                         // No instance method matched, so the call falls back to the extended

@@ -28,11 +28,9 @@ namespace ExpressionEvaluator.BuilderTreeNode
             else if (Nodes.Count > 1)
             {
                 List<Expression> exl = new List<Expression>();
-                Expression ex;
                 foreach (BuilderTreeNodeBase node in Nodes)
                 {
-                    ex = node.GetExpression(tree);
-                    exl.Add(ex);
+                    exl.Add(node.GetExpression(tree));
                 }
                 return Expression.ArrayIndex(parent, exl);
             }

@@ -12,7 +12,6 @@ namespace ExpressionEvaluator.Extended
   internal class ExtendedResolve
   {
     private Expression _ParentExpression;
-    private Expression _ResultExpression;
     private List<Type> _ArgumentsTypes = new List<Type>();
     private BuilderTree _Tree;
     private CodeBlock _FunctionName;
