@@ -26,7 +26,7 @@ namespace ExpressionEvalPerformanceTest
                 MeasureExpressionEval(i);
                 MeasureDynamicLibrary(i);
                 MeasureDeserialization(i);
-                MeasureEvalizatorWithExpressionEval(i);
+                MeasureEvalizerWithExpressionEval(i);
             }
 
             // This waits for a key so the console window stays open after the last run.
@@ -146,7 +146,7 @@ namespace ExpressionEvalPerformanceTest
         #endregion
         #region ExpressionEval.NET With Evalizer
 
-        static void MeasureEvalizatorWithExpressionEval(int i)
+        static void MeasureEvalizerWithExpressionEval(int i)
         {
             List<LambdaExpression> lambdaList = new List<LambdaExpression>();
             Stopwatch sw = new Stopwatch();
@@ -251,9 +251,9 @@ namespace ExpressionEvalPerformanceTest
         {
             // The lookup namespaces control which type names the Evalizer may write without their
             // namespace in the text it produces.
-            Evalizer evaluzer = new Evalizer().AddLookupNamespace("System.Linq").
+            Evalizer evalizer = new Evalizer().AddLookupNamespace("System.Linq").
                 AddLookupNamespace("System.Core").AddLookupNamespace("ExpressionEvalTest");
-            string code = evaluzer.Evalize(lambda);
+            string code = evalizer.Evalize(lambda);
             var eval = new ExpressionEval(code);
             // The lambda's own ParameterExpressions are reused, so the names in the produced text
             // match the parameters registered here.

@@ -68,8 +68,8 @@ namespace ExpressionEvaluator.Anonymous
 
             // Every property gets its own generic parameter, so a single emitted definition covers
             // every combination of property types.
-            var namesOfGenericParameters = typeBuilder.DefineGenericParameters(argsProcessor.GetGenericParametersNames());
-            argsProcessor.AssignGenericParameters(namesOfGenericParameters);
+            var genericParameters = typeBuilder.DefineGenericParameters(argsProcessor.GetGenericParametersNames());
+            argsProcessor.AssignGenericParameters(genericParameters);
 
             argsProcessor.AssignFields((item) =>
             {
@@ -259,13 +259,13 @@ namespace ExpressionEvaluator.Anonymous
             {
                 var argument = argumentsProcessor[i];
 
-                PropertyBuilder fb = typeBuilder.DefineProperty(argument.Name, PropertyAttributes.HasDefault, argument.GeneratedType, null);
+                PropertyBuilder propertyBuilder = typeBuilder.DefineProperty(argument.Name, PropertyAttributes.HasDefault, argument.GeneratedType, null);
                 MethodBuilder mb = typeBuilder.DefineMethod("get_" + argument.Name, attr, argument.GeneratedType, Type.EmptyTypes);
                 ILGenerator gen = mb.GetILGenerator();
                 gen.Emit(OpCodes.Ldarg_0);
                 gen.Emit(OpCodes.Ldfld, argument.Field);
                 gen.Emit(OpCodes.Ret);
-                fb.SetGetMethod(mb);
+                propertyBuilder.SetGetMethod(mb);
             }
         }
 

@@ -121,8 +121,8 @@ namespace ExpressionEvaluator.BuilderTreeNode
 				var members = type.GetProperties().Select(prop => prop.GetGetMethod()).ToArray();
 				return Expression.New(ctor, arguments, members);
 			}
-			var ctro = type.GetConstructor(argumentsTypes.ToArray());
-			return Expression.New(ctro, arguments);
+			var constructor = type.GetConstructor(argumentsTypes.ToArray());
+			return Expression.New(constructor, arguments);
 		}
 
 		public override string ToString()

@@ -84,7 +84,7 @@ namespace ExpressionEvaluator.Extended
                 // Extension classes are static, which means sealed, non-generic and not nested.
                 // Only assemblies already loaded are scanned; of an assembly that cannot be fully
                 // loaded, the types that did load are scanned.
-                var tmp = from type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(assembly =>
+                var extensionMethods = from type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(assembly =>
                           {
                               try { return assembly.GetTypes(); }
                               catch (ReflectionTypeLoadException e) { return e.Types.Where(loaded => loaded != null).ToArray(); }
@@ -104,7 +104,7 @@ namespace ExpressionEvaluator.Extended
 
                 // Only groups for keys added in this call are found, because the filter above
                 // passed only those keys.
-                foreach (var item in tmp.GroupBy(method => CacheKey(method.DeclaringType.Namespace, method.GetParameters()[0].ParameterType.Name)))
+                foreach (var item in extensionMethods.GroupBy(method => CacheKey(method.DeclaringType.Namespace, method.GetParameters()[0].ParameterType.Name)))
                 {
                     _ExtensionMethodsCache[item.Key].AddRange(item);
                 }
