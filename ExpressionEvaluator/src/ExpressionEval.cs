@@ -23,7 +23,7 @@ namespace ExpressionEvaluator
 
         /// <summary>
         /// Each entry is a namespace followed by ".{0}", optionally followed by ", assembly"; the
-        /// "{0}" slot presumably takes a type name when types are looked up.
+        /// "{0}" slot takes the type name when types are looked up.
         /// </summary>
         private List<string> _NamespacePatterns;
         private List<string> _Assemblies;

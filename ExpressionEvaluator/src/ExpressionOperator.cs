@@ -16,8 +16,8 @@ namespace ExpressionEvaluator
         /// <param name="operatorName">Name of the operator. For operator '+' enter string '+'.</param>
         /// <param name="binaryExpression">Binary expression definition.</param>
         public ExpressionOperator(int priority, string operatorName, Func<Expression, Expression, Expression> binaryExpression) {
-            // Priority only orders operators against each other; operators with a higher value
-            // bind tighter, so '*' and '/' need a higher value than '+'.
+            // Priority only orders operators against each other; operators with a lower value
+            // bind tighter, so '*' and '/' need a lower value than '+'.
             this.Priority = priority;
             this.OperatorName = operatorName;
             // The delegate receives left and right operands that have already been widened to a
@@ -27,8 +27,8 @@ namespace ExpressionEvaluator
 
         /// <summary>
         /// <para>Priority of current operator object.</para>
-        /// <para>Mathematically, the lower number is executed after the higher number.</para>
-        /// <para>For example Priority for operator ['+'] is lower than ['*', '/']</para>
+        /// <para>Mathematically, the higher number is executed after the lower number.</para>
+        /// <para>For example Priority for operator ['+'] is higher than ['*', '/']</para>
         /// </summary>
         public int Priority {
             get;private set;

@@ -440,7 +440,7 @@ namespace ExpressionEvaluator
                     // just read.
                     tree.GoToParentExpression();
 
-                    //if current updated parent expression is not ExpressionNode (from classes yet to be created)
+                    //if current updated parent expression is not ExpressionNode (such as a bracket, function or negation)
                     //or is ExpressionNode and it is new instance type, then create new expression node
                     if (tree.Current as ExpressionNode == null || tree.Current as NewInstanceNode != null)
                     {

@@ -22,14 +22,14 @@ namespace ExpressionEvaluator
     MinusSign         = 0x08,
     FunctionDelimiter = 0x09,
 
-    // [ ]
+    // ( ) and { }
     BracketStart = 0x0a,
     /// <summary>
     /// A start and end pair always uses consecutive values.
     /// </summary>
     BracketEnd = 0x0b,
 
-    // { }
+    // [ ]
     IndexerStart = 0x0c,
     IndexerEnd = 0x0d,
   }
